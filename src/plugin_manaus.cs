@@ -1125,7 +1125,7 @@ namespace plugins
                     (nfsetipos.ListaMensagemRetorno)retorno.Item);
             }
 
-            if (orig.GetType() == typeof(nfse_manaus.ConsultarNfseRpsResposta))
+            if (orig.Item != null && orig.Item.GetType() == typeof(nfse_manaus.tcCompNfse))
             {
                 nfsetipos.tcCompNfse tcCompNfse = new nfsetipos.tcCompNfse();
 
@@ -1367,19 +1367,19 @@ namespace plugins
             nfseDest.ValoresNfse.AliquotaSpecified = false;
             nfseDest.ValoresNfse.ValorIssSpecified = false;
             nfseDest.ValoresNfse.ValorLiquidoNfse = nfseOrig.Servico.Valores.ValorServicos -
-                                                    (nfseOrig.Servico.Valores.ValorPisSpecified
+                                                    (!nfseOrig.Servico.Valores.ValorPisSpecified
                                                         ? 0
                                                         : nfseOrig.Servico.Valores.ValorPis) -
-                                                    (nfseOrig.Servico.Valores.ValorCofinsSpecified
+                                                    (!nfseOrig.Servico.Valores.ValorCofinsSpecified
                                                         ? 0
                                                         : nfseOrig.Servico.Valores.ValorCofins) -
-                                                    (nfseOrig.Servico.Valores.ValorInssSpecified
+                                                    (!nfseOrig.Servico.Valores.ValorInssSpecified
                                                         ? 0
                                                         : nfseOrig.Servico.Valores.ValorInss) -
-                                                    (nfseOrig.Servico.Valores.ValorIrSpecified
+                                                    (!nfseOrig.Servico.Valores.ValorIrSpecified
                                                         ? 0
                                                         : nfseOrig.Servico.Valores.ValorIr) -
-                                                    (nfseOrig.Servico.Valores.ValorCsllSpecified
+                                                    (!nfseOrig.Servico.Valores.ValorCsllSpecified
                                                         ? 0
                                                         : nfseOrig.Servico.Valores.ValorCsll);
             nfseDest.ValorCreditoSpecified = false;
