@@ -121,6 +121,7 @@ namespace plugins
                     // requests. Only the production branches set them.
                     System.Net.ServicePointManager.Expect100Continue = false;
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+                    System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
                     if (url.StartsWith("https"))
                     {
@@ -385,6 +386,7 @@ namespace plugins
                 rec.Url = url + "/aconsultarloterps";
                 System.Net.ServicePointManager.Expect100Continue = false;
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
 
                 if (url.StartsWith("https"))
@@ -529,6 +531,7 @@ namespace plugins
                 rec.Url = url + "/aconsultarnfseporrps";
                 System.Net.ServicePointManager.Expect100Continue = false;
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
 
                 if (url.StartsWith("https"))
@@ -608,6 +611,7 @@ namespace plugins
                 rec.Url = url + "/aconsultarnfse";
                 System.Net.ServicePointManager.Expect100Continue = false;
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
 
                 if (url.StartsWith("https"))
