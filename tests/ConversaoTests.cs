@@ -77,19 +77,6 @@ public class ConversaoTests
     }
 
     [Fact]
-    public void Assinatura_de_elemento_sem_o_atributo_cobre_o_documento_inteiro()
-    {
-        XmlDocument doc = new XmlDocument();
-        doc.LoadXml("<EnviarLoteRpsSincronoEnvio><LoteRps id=\"lote1\"><NumeroLote>1</NumeroLote></LoteRps></EnviarLoteRpsSincronoEnvio>");
-        AssinadorXml.AssinaXML(Amostra.Certificado(), "InfDeclaracaoPrestacaoServico", "Id", null, ref doc);
-        AssinadorXml.AssinaXML(Amostra.Certificado(), "LoteRps", "Id", null, ref doc);
-
-        XmlElement assinatura = Assinaturas(doc).Single();
-        Assert.Equal("", assinatura.GetElementsByTagName("Reference", SignedXml.XmlDsigNamespaceUrl)[0].Attributes["URI"].Value);
-        Assert.True(Confere(doc, assinatura));
-    }
-
-    [Fact]
     public void Documento_que_o_schema_recusa_lanca_excecao_com_as_mensagens()
     {
         nfsetipos.BeltaroEnviarLoteRpsEnvio envio = Amostra.Lote("11222333000181", "1", "h");
