@@ -120,7 +120,7 @@ namespace plugins
                     // These ServicePointManager settings are process wide and also affect later
                     // requests. Only the production branches set them.
                     System.Net.ServicePointManager.Expect100Continue = false;
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                     System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
                     if (url.StartsWith("https"))
@@ -236,8 +236,8 @@ namespace plugins
 
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xml);
-            AssinadorXml.AssinaXML(certificado, "InfDeclaracaoPrestacaoServico", "Id", null, ref doc);
-            AssinadorXml.AssinaXML(certificado, "LoteRps", "Id", null, ref doc);
+            AssinadorXml.AssinaXML(certificado, "InfRps", "id", null, ref doc);
+            AssinadorXml.AssinaXML(certificado, "LoteRps", "id", null, ref doc);
 
 
             xml = doc.OuterXml;
@@ -277,6 +277,8 @@ namespace plugins
 
 
 
+            // From here on doc holds the service's answer.
+            doc.LoadXml(respostaManaus);
             XmlNodeList nfseRetorno = doc.GetElementsByTagName("ListaNfse", "*");
             if (nfseRetorno != null && nfseRetorno.Count > 0 && nfseRetorno[0].HasChildNodes)
             {
@@ -287,18 +289,18 @@ namespace plugins
             {
 
                 XmlNodeList listaMensagemRetorno = doc.GetElementsByTagName("ListaMensagemRetorno", "*");
-                if (nfseRetorno != null && nfseRetorno.Count > 0 && nfseRetorno[0].HasChildNodes)
+                if (listaMensagemRetorno != null && listaMensagemRetorno.Count > 0 && listaMensagemRetorno[0].HasChildNodes)
                 {
                     //Monta a resposta da geracao da NFSe que sera utilizado.
-                    resposta = "<ConsultarLoteRpsResposta xmlns=\"\"><Situacao>3</Situacao>" + nfseRetorno[0].OuterXml + "</ConsultarLoteRpsResposta>";
+                    resposta = "<ConsultarLoteRpsResposta xmlns=\"\"><Situacao>3</Situacao>" + listaMensagemRetorno[0].OuterXml + "</ConsultarLoteRpsResposta>";
                 }
                 else
                 {
                     XmlNodeList listaMensagemRetornoLote = doc.GetElementsByTagName("ListaMensagemRetornoLote", "*");
-                    if (nfseRetorno != null && nfseRetorno.Count > 0 && nfseRetorno[0].HasChildNodes)
+                    if (listaMensagemRetornoLote != null && listaMensagemRetornoLote.Count > 0 && listaMensagemRetornoLote[0].HasChildNodes)
                     {
                         //Monta a resposta da geracao da NFSe que sera utilizado.
-                        resposta = "<ConsultarLoteRpsResposta xmlns=\"\"><Situacao>3</Situacao>" + nfseRetorno[0].OuterXml + "</ConsultarLoteRpsResposta>";
+                        resposta = "<ConsultarLoteRpsResposta xmlns=\"\"><Situacao>3</Situacao>" + listaMensagemRetornoLote[0].OuterXml + "</ConsultarLoteRpsResposta>";
                         return;
                     }
                 }
@@ -385,7 +387,7 @@ namespace plugins
 
                 rec.Url = url + "/aconsultarloterps";
                 System.Net.ServicePointManager.Expect100Continue = false;
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
 
@@ -530,7 +532,7 @@ namespace plugins
 
                 rec.Url = url + "/aconsultarnfseporrps";
                 System.Net.ServicePointManager.Expect100Continue = false;
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
 
@@ -610,7 +612,7 @@ namespace plugins
 
                 rec.Url = url + "/aconsultarnfse";
                 System.Net.ServicePointManager.Expect100Continue = false;
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
 
@@ -1173,8 +1175,8 @@ namespace plugins
                 XmlNodeList Correcao = doc.GetElementsByTagName("Correcao", "*");
 
                 return "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>" +
-                        Codigo[0].InnerText + "</Codigo><Mensagem>" + Mensagem[0].InnerText + "</Mensagem><Correcao>" +
-                        Correcao[0].InnerText + "</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseRpsResposta>";
+                        Codigo[0].InnerXml + "</Codigo><Mensagem>" + Mensagem[0].InnerXml + "</Mensagem><Correcao>" +
+                        Correcao[0].InnerXml + "</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseRpsResposta>";
             }
             else
             {
@@ -1565,7 +1567,6 @@ namespace plugins
             string thenumberrps = rps[0].ChildNodes[0].InnerText;
             string theseries = rps[0].ChildNodes[1].InnerText;
             string thetype = rps[0].ChildNodes[2].InnerText;
-            thetype = "1";
             if (thetype == "-4")
                 thetype = "2";
             if (thetype == "-5")
@@ -1671,7 +1672,7 @@ namespace plugins
         {
             // The payload is embedded as escaped text inside Nfsedadosmsg, the same way the header
             // is embedded below.
-            envioConvertido = envioConvertido.Replace("<", "&lt;").Replace(">", "&gt;");
+            envioConvertido = envioConvertido.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
 
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" " +
                 "xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><soap:Body>" +

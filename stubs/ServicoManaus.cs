@@ -102,8 +102,7 @@ namespace stubs
                             "Informe o protocolo recebido no envio do lote.");
                     return new XElement("ConsultarLoteRpsResposta", new XElement("ListaNfse", emitidas));
                 case "ConsultarNfsePorRps":
-                    XElement porRps = notas.LastOrDefault(n => Cnpj(n) == Cnpj(envio) &&
-                        XNode.DeepEquals(Inf(n).Element("IdentificacaoRps"), envio.Element("IdentificacaoRps")));
+                    XElement porRps = NotaDoRps(Cnpj(envio), envio.Element("IdentificacaoRps"));
                     if (porRps == null)
                         return Erro("ConsultarNfseRpsResposta", "E404", "RPS nao convertido em NFS-e.",
                             "Confira numero, serie e tipo do RPS.");
@@ -120,29 +119,36 @@ namespace stubs
         }
 
         /// <summary>
-        /// Reception of a lot: every signature must verify and the provider must be registered.
-        /// Each RPS becomes an NFS-e at once.
+        /// Reception of a lot: every signature must verify, each InfRps and the LoteRps must be
+        /// signed by reference to their id, and the provider must be registered. Each RPS becomes
+        /// an NFS-e at once. A synchronous lot holding an RPS already converted is refused whole,
+        /// with the lot's message list (ListaMensagemRetornoLote).
         /// </summary>
         XElement Recebe(XmlDocument doc, XElement envio)
         {
             bool sincrono = envio.Name.LocalName == "EnviarLoteRpsSincronoEnvio";
             string raiz = sincrono ? "ConsultarLoteRpsResposta" : "EnviarLoteRpsResposta";
 
-            XmlNodeList assinaturas = doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
-            if (assinaturas.Count == 0)
-                return Erro(raiz, "E401", "Lote sem assinatura.", "Assine o lote com o certificado do prestador.");
-            foreach (XmlElement assinatura in assinaturas)
+            List<string> assinados = new List<string>();
+            foreach (XmlElement assinatura in doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl))
             {
                 SignedXml verificador = new SignedXml(doc);
                 verificador.LoadXml(assinatura);
                 if (!verificador.CheckSignature())
                     return Erro(raiz, "E401", "Assinatura invalida.", "Assine o lote com o certificado do prestador.");
+                assinados.AddRange(verificador.SignedInfo.References.Cast<Reference>().Select(r => r.Uri));
             }
+            if (envio.Descendants().Any(e => (e.Name == "InfRps" || e.Name == "LoteRps") && !assinados.Contains("#" + (string)e.Attribute("id"))))
+                return Erro(raiz, "E401", "RPS ou lote sem assinatura.", "Assine cada RPS e o lote com o certificado do prestador.");
 
             XElement lote = envio.Element("LoteRps");
             XElement prestador = prestadores.Elements("Prestador").FirstOrDefault(p => p.Element("Cnpj").Value == lote.Element("Cnpj").Value);
             if (prestador == null)
                 return Erro(raiz, "E402", "Prestador nao cadastrado no municipio.", "Informe o CNPJ de um prestador cadastrado.");
+            XElement repetido = lote.Descendants("IdentificacaoRps").FirstOrDefault(rps => sincrono && NotaDoRps(lote.Element("Cnpj").Value, rps) != null);
+            if (repetido != null)
+                return new XElement(raiz, new XElement("ListaMensagemRetornoLote", new XElement("MensagemRetorno", repetido,
+                    new XElement("Codigo", "E10"), new XElement("Mensagem", "RPS ja convertido em NFS-e."))));
 
             string protocolo = (++ultimoProtocolo).ToString();
             List<XElement> emitidas = lote.Element("ListaRps").Elements("Rps").Select(rps => Emite(rps.Element("InfRps"), prestador)).ToList();
@@ -176,6 +182,11 @@ namespace stubs
                     prestador.Element("RazaoSocial"), prestador.Element("Endereco")),
                 new XElement("TomadorServico", rps.Element("Tomador")?.Elements()),
                 new XElement("OrgaoGerador", new XElement("CodigoMunicipio", "1302603"), new XElement("Uf", "AM")))));
+        }
+
+        XElement NotaDoRps(string cnpj, XElement identificacaoRps)
+        {
+            return notas.LastOrDefault(n => Cnpj(n) == cnpj && XNode.DeepEquals(Inf(n).Element("IdentificacaoRps"), identificacaoRps));
         }
 
         static XElement Inf(XElement compNfse)

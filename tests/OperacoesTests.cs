@@ -65,12 +65,12 @@ public class OperacoesTests : IClassFixture<ServicoLocal>
         return XElement.Parse(resposta);
     }
 
-    XElement ConsultaRps(string numero)
+    XElement ConsultaRps(string numero, sbyte tipo = 1)
     {
         BeltaroConsultarNfseRpsEnvio envio = new BeltaroConsultarNfseRpsEnvio { Ambiente = "h" };
         envio.ConsultarNfseRpsEnvio = new ConsultarNfseRpsEnvio
         {
-            IdentificacaoRps = new tcIdentificacaoRps { Numero = numero, Serie = "A", Tipo = 1 },
+            IdentificacaoRps = new tcIdentificacaoRps { Numero = numero, Serie = "A", Tipo = tipo },
             Prestador = Identificacao()
         };
         string resposta = "";
@@ -118,7 +118,9 @@ public class OperacoesTests : IClassFixture<ServicoLocal>
     [Fact]
     public void EnviarLoteRps_em_producao_sem_wsdl_passa_por_Transmite()
     {
-        XElement resposta = Envia(Amostra.Lote("44555666000172", "102", "p"));
+        BeltaroEnviarLoteRpsEnvio envio = Amostra.Lote("44555666000172", "102", "p");
+        envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Discriminacao = "Consultoria & suporte";
+        XElement resposta = Envia(envio);
 
         Assert.NotEmpty(Valor(resposta, "Protocolo"));
         Assert.Contains("Transmite(): " + url + "/arecepcionarloterps", File.ReadAllText(Amostra.Arquivo("plugin.log")));
@@ -135,6 +137,11 @@ public class OperacoesTests : IClassFixture<ServicoLocal>
         Assert.Equal("103", Valor(lote.Descendants(Abrasf + "IdentificacaoRps").First(), "Numero"));
         Assert.Equal("993.5", Valor(lote, "ValorLiquidoNfse").TrimEnd('0'));
         Assert.Equal("1302603", Valor(lote.Element(Abrasf + "ListaNfse").Descendants(Abrasf + "OrgaoGerador").First(), "CodigoMunicipio"));
+
+        plugin.BeltaroEnviarLoteRpsSincrono(Amostra.Lote(Prestador, "103", "h"), url, Amostra.Certificado(), 1, 0, ref resposta);
+        XElement repetido = XElement.Parse(resposta);
+        Assert.Equal("3", repetido.Element("Situacao").Value);
+        Assert.Equal("E10", repetido.Element("ListaMensagemRetornoLote").Descendants("Codigo").First().Value);
     }
 
     [Fact]
@@ -171,6 +178,11 @@ public class OperacoesTests : IClassFixture<ServicoLocal>
         XElement encontrada = ConsultaRps("106");
         Assert.Equal(NumeroParaOHost(numeroNfse), Valor(encontrada, "Numero"));
         Assert.Equal("106", Valor(encontrada.Descendants(Abrasf + "IdentificacaoRps").First(), "Numero"));
+
+        BeltaroEnviarLoteRpsEnvio tipo2 = Amostra.Lote(Prestador, "109", "h");
+        tipo2.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo = 2;
+        Envia(tipo2);
+        Assert.Equal("2", Valor(ConsultaRps("109", 2).Descendants(Abrasf + "IdentificacaoRps").First(), "Tipo"));
 
         XElement naoEncontrada = ConsultaRps("999106");
         Assert.Equal("E404", Valor(naoEncontrada, "Codigo"));
