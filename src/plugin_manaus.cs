@@ -1556,53 +1556,51 @@ namespace plugins
             doc.XmlResolver = null;
             doc.LoadXml(psXmlResp);
 
-            XmlNodeList thecnpj = doc.GetElementsByTagName("Cnpj", "*");
+            XmlNodeList cnpj = doc.GetElementsByTagName("Cnpj", "*");
             XmlNodeList notaNum = doc.GetElementsByTagName("Numero", "*");
             XmlNodeList verificacao = doc.GetElementsByTagName("CodigoVerificacao", "*");
             XmlNodeList rps = doc.GetElementsByTagName("IdentificacaoRps");
-            XmlNodeList competencia = doc.GetElementsByTagName("DeclaracaoPrestacaoServico");
             XmlNodeList dteHrEmissao = doc.GetElementsByTagName("DataEmissao");
             XmlNodeList simples = doc.GetElementsByTagName("OptanteSimplesNacional", "*");
 
-            string thenumberrps = rps[0].ChildNodes[0].InnerText;
-            string theseries = rps[0].ChildNodes[1].InnerText;
-            string thetype = rps[0].ChildNodes[2].InnerText;
-            if (thetype == "-4")
-                thetype = "2";
-            if (thetype == "-5")
-                thetype = "3";
+            string numeroRps = rps[0].ChildNodes[0].InnerText;
+            string serieRps = rps[0].ChildNodes[1].InnerText;
+            string tipoRps = rps[0].ChildNodes[2].InnerText;
+            if (tipoRps == "-4")
+                tipoRps = "2";
+            if (tipoRps == "-5")
+                tipoRps = "3";
 
 
-            string thedte = dteHrEmissao[0].InnerText;
+            string dataEmissao = dteHrEmissao[0].InnerText;
 
-            string thenumber = "";
-            thenumber = Funcoes.FunGenericas.VerificaNumeroNfseParam(thecnpj[0].InnerText, notaNum[0].InnerText);
+            string numeroNfse = Funcoes.FunGenericas.VerificaNumeroNfseParam(cnpj[0].InnerText, notaNum[0].InnerText);
 
             // The cultural incentive is always reported as 2.
-            string theincent = "2";
+            string incentivoFiscal = "2";
 
             // A date without a time gets midnight appended. For example, "2020-07-06" becomes
             // "2020-07-06T00:00:00".
-            if (thedte.Length < 12)
-                thedte += "T00:00:00";
+            if (dataEmissao.Length < 12)
+                dataEmissao += "T00:00:00";
 
             string sTagReturn = "<CompNfse>" +
-                                "<Nfse><InfNfse Id=\"nfse\"><Numero>" + thenumber + "</Numero><CodigoVerificacao>" + verificacao[0].InnerText + "</CodigoVerificacao><DataEmissao>" + thedte + "</DataEmissao>" +
-                                "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + thenumberrps + "</Numero><Serie>" + theseries + "</Serie><Tipo>" + thetype + "</Tipo>" +
-                                "</IdentificacaoRps><DataEmissao>" + thedte + "</DataEmissao> <Status>1</Status></Rps><Competencia>" + thedte + "</Competencia>";
+                                "<Nfse><InfNfse Id=\"nfse\"><Numero>" + numeroNfse + "</Numero><CodigoVerificacao>" + verificacao[0].InnerText + "</CodigoVerificacao><DataEmissao>" + dataEmissao + "</DataEmissao>" +
+                                "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + numeroRps + "</Numero><Serie>" + serieRps + "</Serie><Tipo>" + tipoRps + "</Tipo>" +
+                                "</IdentificacaoRps><DataEmissao>" + dataEmissao + "</DataEmissao> <Status>1</Status></Rps><Competencia>" + dataEmissao + "</Competencia>";
 
             // A value of "0" for OptanteSimplesNacional is reported as 2. Anything else, or a
             // missing tag, is reported as 1.
-            string thesimples = "1";
+            string optanteSimples = "1";
             if (simples != null && simples.Count > 0)
             {
                 if (simples[0].InnerText == "0")
                 {
-                    thesimples = "2";
+                    optanteSimples = "2";
                 }
             }
-            sTagReturn = sTagReturn + "<OptanteSimplesNacional>" + thesimples + "</OptanteSimplesNacional>";
-            sTagReturn = sTagReturn + "<IncentivoFiscal>" + theincent + "</IncentivoFiscal>";
+            sTagReturn = sTagReturn + "<OptanteSimplesNacional>" + optanteSimples + "</OptanteSimplesNacional>";
+            sTagReturn = sTagReturn + "<IncentivoFiscal>" + incentivoFiscal + "</IncentivoFiscal>";
 
             sTagReturn = sTagReturn + "</InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico>";
             sTagReturn = sTagReturn + "</InfNfse></Nfse></CompNfse>";
