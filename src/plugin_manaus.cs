@@ -1133,25 +1133,18 @@ namespace plugins
 
             if (orig.Item != null && orig.Item.GetType() == typeof(nfse_manaus.tcCompNfse))
             {
+                MontaCompNfse(psXmlResp);
+
                 nfsetipos.tcCompNfse tcCompNfse = new nfsetipos.tcCompNfse();
 
                 tcCompNfse.Nfse = new nfsetipos.tcNfse();
-                tcCompNfse.Nfse.versao = "2.00";
                 tcCompNfse.Nfse.InfNfse = new nfsetipos.tcInfNfse();
 
-                MontaCompNfse(psXmlResp);
-                retorno.Item = tcCompNfse;
-
-                nfsetipos.tcCompNfse tcCompNfse1 = new nfsetipos.tcCompNfse();
-
-                tcCompNfse1.Nfse = new nfsetipos.tcNfse();
-                tcCompNfse1.Nfse.InfNfse = new nfsetipos.tcInfNfse();
-
                 nfse_manaus.tcInfNfse nfseTcManaus = ((nfse_manaus.tcCompNfse) orig.Item).Nfse.InfNfse;
-                nfsetipos.tcInfNfse nfseTc = tcCompNfse1.Nfse.InfNfse;
+                nfsetipos.tcInfNfse nfseTc = tcCompNfse.Nfse.InfNfse;
                 ConverteNfse(nfseTcManaus, nfseTc);
 
-                retorno.Item = tcCompNfse1;
+                retorno.Item = tcCompNfse;
             }
 
             return retorno;
