@@ -474,7 +474,7 @@ namespace plugins
 
                     DadosArquivo dadosArquivo = new DadosArquivo();
                     dadosArquivo.cnpj = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item;
-                    dadosArquivo.numeroRps = envio.ConsultarLoteRpsEnvio.Protocolo;
+                    dadosArquivo.protocolo = envio.ConsultarLoteRpsEnvio.Protocolo;
 
                     // The lines are read in the order they were written: number, series, then
                     // type. Changing the write order in ConverteEnviarLoteRpsResposta without
